@@ -205,7 +205,7 @@ namespace S1Agent
 
         Process StartIt(int i)
         {
-            ProcessStartInfo psi=new ProcessStartInfo(XplorerName, "/WEBFEED:" +sites[0]);
+            ProcessStartInfo psi=new ProcessStartInfo(XplorerName, "/WEBFEED:" +sites[i]);
             psi.UseShellExecute = true;
             psi.WorkingDirectory = Path.GetDirectoryName(Program.ExeName);
 
@@ -433,7 +433,8 @@ namespace S1Agent
         {
             if (!string.IsNullOrEmpty(servicename))
             {
-               var services = ServiceController.GetServices();
+               ServiceController[] services;
+               try { services = ServiceController.GetServices(); } catch { return null; }
                foreach (var service in services)
                   if (service.ServiceName == servicename)
                   {
@@ -459,6 +460,7 @@ namespace S1Agent
         {
             lines = File.ReadAllLines(Path.ChangeExtension(ExeName, ".txt"), Encoding.Default);
             destdir = AutoUpd.GetValue(lines, "destdir");
+            fileurl = AutoUpd.GetValue(lines, "url");
         }
 
         string UrlForFile(string[] parts)
@@ -714,6 +716,7 @@ namespace S1Agent
         [STAThread]
         static void Main(string[] args)
         {
+            Autoupdate.CheckIsUpdate();
             ExeName = Assembly.GetExecutingAssembly().Location;
             CfgName = Path.ChangeExtension(ExeName, "cfg");
             LogName = Path.Combine(Path.GetDirectoryName(ExeName) , "XIOCP.log");
@@ -759,7 +762,8 @@ namespace S1Agent
            ServiceController service=AutoUpd.FindService(servicename);
            if (service!=null && Environment.UserInteractive && service.Status!=ServiceControllerStatus.Running) service=null;
 
-           Autoupdate.NeedUpdate("http://downloads.example/release/agent.txt", service);
+           string url = File.Exists(CfgName) ? AutoUpd.GetValue(File.ReadAllLines(CfgName), "UPDATEURL") : null;
+           Autoupdate.NeedUpdate(url ?? "http://downloads.example/release/agent.txt", service);
         }
 
         
