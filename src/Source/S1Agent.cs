@@ -738,6 +738,7 @@ namespace S1Agent
                       {
                           VersionCheck();
                           Agent.Initialize(true);
+                          System.Windows.Forms.Application.Run(new AgentForm());
                       }
                 }
                 else
