@@ -38,7 +38,7 @@ namespace S1Agent
         const int HOUR = 3600000;
         static bool exit99 = false;
         static int LastMemTime = Environment.TickCount - HOUR;
-        static long MemLimit = 1024 * 1024 * 1024 + 134217728 * 3;
+        static long MemLimit = 1024 * 1024 * 1024;
 
         static bool localcheck = true;
         static int webcalls=0;
@@ -60,7 +60,7 @@ namespace S1Agent
                lastcheck = Environment.TickCount;
 
             if (IsActive && prs != null)
-               for (int i = 0; i < prs.Length; i++)
+               for (int i = 0; prs != null && i < prs.Length; i++)
                    try
                     {
                         Process p = prs[i];
@@ -88,7 +88,7 @@ namespace S1Agent
                             bool answer=false;
                             answer = CheckLocal(mins);
                             bool morethan12 = mins > 720;
-                            bool memtoobig = p.WorkingSet64>1024*1024*1024 ;                          
+                            bool memtoobig = p.WorkingSet64>MemLimit ;                          
 
                              if (!answer || morethan12 || memtoobig)
                              {
@@ -98,6 +98,7 @@ namespace S1Agent
                                 {
                                    if (Environment.TickCount - LastMemTime < HOUR && MemLimit<1024*1024*1024+134217728*3)
                                        MemLimit+= 134217728;
+                                   LastMemTime = Environment.TickCount;
                                    Log("Too much Memory. Restarting");
                                 }
 
@@ -423,7 +424,7 @@ namespace S1Agent
             int len=aname.Length;
 
             foreach (string s in lines)
-                if (s.StartsWith(aname, StringComparison.OrdinalIgnoreCase) && s[len] == '=')
+                if (s.StartsWith(aname, StringComparison.OrdinalIgnoreCase) && s.Length > len && s[len] == '=')
                    return s.Substring(len + 1);
  
             return null;
@@ -468,10 +469,16 @@ namespace S1Agent
             return fileurl + parts[0] ;
         }
 
+        static string DestName(string name)
+        {
+           string fname = Path.GetFullPath(Path.Combine(destdir, name));
+           return fname.StartsWith(Path.GetFullPath(destdir) + Path.DirectorySeparatorChar, StringComparison.Ordinal) ? fname : null;
+        }
+
         void DownloadIt(object o)
         {
            string[] parts = (string[]) o;
-           string fname = Path.Combine(destdir, parts[0]);
+           string fname = DestName(parts[0]);
 
            try {
                    new WebClient().DownloadFile(UrlForFile(parts), fname);
@@ -486,7 +493,8 @@ namespace S1Agent
         {
            ServiceController service = AutoUpd.FindService(AutoUpd.GetValue(lines, "service"));
            
-           if (service != null) service.Stop();
+           if (service != null && service.Status != ServiceControllerStatus.Stopped) service.Stop();
+           if (service != null) service.WaitForStatus(ServiceControllerStatus.Stopped);
 
            for (int i=1; i<lines.Length; i++)
            {
@@ -597,7 +605,8 @@ namespace S1Agent
         static bool CheckFile(string line)
         {
            string[] parts = line.Split(dels);
-           string fname = Path.Combine(destdir, parts[0]);
+           string fname = DestName(parts[0]);
+           if (fname == null) return false;
            System.IO.FileInfo info = new System.IO.FileInfo(fname);
            return !(info.Exists && info.Length.ToString()==parts[1] && info.LastWriteTimeUtc.Ticks.ToString()==parts[2]);
         }
@@ -682,7 +691,7 @@ namespace S1Agent
                 if (args[0].Equals("STOP", StringComparison.OrdinalIgnoreCase))
                 {
                    ServiceController service = GetService();
-                   if (service.Status!=ServiceControllerStatus.Stopped)
+                   if (service != null && service.Status!=ServiceControllerStatus.Stopped)
                              service.Stop();
 
                    WinApi.SetStartupType(service, ServiceStartMode.Manual);

@@ -65,7 +65,7 @@ namespace S1Agent
                 string mode=GetService(srv)["StartMode"].ToString();
                
                 for (int i = 0; i < modes.Length; i++)
-                	if (modes[i] == mode) return (ServiceStartMode) (i+2);
+                	if (modes[i].StartsWith(mode)) return (ServiceStartMode) (i+2);
            }
            return ServiceStartMode.Disabled;
         }
