@@ -129,7 +129,7 @@ namespace S1Agent
                     {
                         // Maybe port 22099 is not used. Do not check it next time
                         result = true;
-                        SetLogOff();
+                        SetLocalCheckOff();
                     }
 
                     if (!result)
@@ -372,14 +372,14 @@ namespace S1Agent
               		{
 						if (v.Equals("FALSE", StringComparison.OrdinalIgnoreCase) ||
 						    v.Equals("OFF", StringComparison.OrdinalIgnoreCase) ) 
-						    SetLogOff();
+						    SetLocalCheckOff();
 					}
 
               }
            }
        }
 
-       void SetLogOff()
+       void SetLocalCheckOff()
        {
            localcheck = false;
            Log("Local Xplorer Check (22099) is OFF");
