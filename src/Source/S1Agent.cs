@@ -85,8 +85,7 @@ namespace S1Agent
                         if (checkmem)
                         {
                             int mins = (int)DateTime.Now.Subtract(p.StartTime).TotalMinutes;
-                            bool answer=false;
-                            answer = CheckLocal(mins);
+                            bool answer = CheckLocal(mins);
                             bool morethan12 = mins > 720;
                             bool memtoobig = p.WorkingSet64>MemLimit ;                          
 
@@ -145,7 +144,7 @@ namespace S1Agent
             try
             {
                 TWebClient client = new TWebClient();
-                string s = client.DownloadString(url);
+                client.DownloadString(url);
                 return true;
             }
             catch (WebException)
@@ -347,7 +346,7 @@ namespace S1Agent
                 return true;
             }
 
-            return true; ;
+            return true;
        }
 
        void ReadCfg()
